@@ -76,9 +76,7 @@ namespace GameNetClient
 			}
 			else if (typeof(T) == typeof(double))
 			{
-				// The double branch reads through AsFloat, so the value passes through float
-				// precision before it is widened.
-				return (T?)Convert.ChangeType(jd.AsFloat, typeof(T));
+				return (T?)Convert.ChangeType(jd.AsDouble, typeof(T));
 			}
 			else if (typeof(T) == typeof(float))
 			{
@@ -130,7 +128,7 @@ namespace GameNetClient
 			}
 			else if (typeof(T) == typeof(double))
 			{
-				return (T)Convert.ChangeType(jd.AsFloat, typeof(T));
+				return (T)Convert.ChangeType(jd.AsDouble, typeof(T));
 			}
 			else if (typeof(T) == typeof(float))
 			{
@@ -180,7 +178,7 @@ namespace GameNetClient
 			}
 			else if (typeof(T) == typeof(double))
 			{
-				return (T)Convert.ChangeType(jd.AsFloat, typeof(T));
+				return (T)Convert.ChangeType(jd.AsDouble, typeof(T));
 			}
 			else if (typeof(T) == typeof(float))
 			{
@@ -302,7 +300,7 @@ namespace GameNetClient
 				}
 				else if (typeof(T) == typeof(double))
 				{
-					tmp = (T)Convert.ChangeType(data.AsFloat, typeof(T));
+					tmp = (T)Convert.ChangeType(data.AsDouble, typeof(T));
 				}
 				else if (typeof(T) == typeof(float))
 				{

@@ -149,7 +149,6 @@ namespace ServerMsg.Push
 		///</summary>
 		public List<TaskInst> list = new List<TaskInst>();
 
-        public string route;
         public TaskInstListPush() {
             route = "ServerMsg.Push.taskInstList";
         }
@@ -182,7 +181,6 @@ namespace ServerMsg.Push
 
 		public List<int> arrTaskInstId = new List<int>();
 
-        public string route;
         public UnlockTaskListPush() {
             route = "ServerMsg.Push.unlockTaskList";
         }
@@ -218,7 +216,6 @@ namespace ServerMsg.Push
 
 		public List<int> arrTaskInstId = new List<int>();
 
-        public string route;
         public LockTaskListPush() {
             route = "ServerMsg.Push.lockTaskList";
         }

@@ -40,7 +40,7 @@ namespace UserServer.Net
 	[GameNetClient.Post("/handler1.ashx")]
 	public class  GetUserRequest: GameNetClient.HttpMsgRequest
 	{
-	    [PathAttribute("version")]
+	    [Path("version")]
         public string v;
         /// <summary>
         /// Serialize writes only ccc, access_token, mac_key and acc_type. accId, acc_id and d are
