@@ -180,9 +180,9 @@ namespace GameNetClient
         /// <param name="handler"></param>
         public void SendRequest(Request requestArg, Action<Response> handler)
         {
-            // Works on a copy, so the caller's Request object can be reused. The copy gets the
-            // default 30 s timeout, not the caller's.
-            Request request = new Request(requestArg.route, requestArg.jsonData);
+            // Works on a copy, so the caller's Request object can be reused. The copy keeps the
+            // caller's timeout.
+            Request request = new Request(requestArg.route, requestArg.jsonData, requestArg.timeOut);
 
             if (!isConnected || SocketType == -1)
             {
