@@ -90,6 +90,7 @@ internal class NDWsGameClient : INDGameClient
         // handler first, so it raises only OnDisconnect.
         closeDe = (NDWebSocket websocket, ushort code, string reason) =>
         {
+            IsConnected = false;
             OnErrorConnect?.Invoke(ErrorCode.Close);
         };
         ws.OnError = err;
