@@ -45,7 +45,14 @@ namespace Servers
                     closing.Add(socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "server closed", CancellationToken.None));
                 }
             }
-            Task.WaitAll(closing.ToArray(), 2000);
+            try
+            {
+                Task.WaitAll(closing.ToArray(), 2000);
+            }
+            catch (AggregateException)
+            {
+                // A client that was closing its side at the same moment.
+            }
         }
 
         public void Dispose()
