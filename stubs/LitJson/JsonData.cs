@@ -30,7 +30,7 @@ namespace LitJson
             {
                 value = obj;
             }
-            else if (obj is byte || obj is sbyte || obj is short || obj is ushort)
+            else if (obj is byte)
             {
                 value = Convert.ToInt32(obj);
             }
