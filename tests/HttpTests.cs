@@ -99,6 +99,14 @@ namespace GameNetClient.Tests
             Assert.Equal(4u, chat.scope);
         }
 
+        /// <summary>
+        /// The milliseconds part of the last request's MAC nonce.
+        /// </summary>
+        private long Nonce()
+        {
+            return long.Parse(Regex.Match(server.LastHeaders["Authorization"], "nonce=\"(\\d+):").Groups[1].Value);
+        }
+
         [Fact]
         public void MacSigning_AcceptedWithTheKey_401WithAnother_NonceOffsetByUcTime()
         {
@@ -106,6 +114,7 @@ namespace GameNetClient.Tests
             CreateUserResponse signed = Wait<CreateUserResponse>(done => Client("token-1", MacKey).SendRequest(request, done));
             Assert.Equal(200, signed.HttpCode);
             Assert.Matches("^MAC id=\"token-1\",nonce=\"\\d+:\\w{8}\",mac=\"[^\"]+\"$", server.LastHeaders["Authorization"]);
+            long plainNonce = Nonce();
 
             GetUserInfoResponse refused = Wait<GetUserInfoResponse>(done => new UcuserService(Client("token-1", "wrong-key")).SendRequestGetUserInfo(new GetUserInfoRequest(), done));
             Assert.Equal(401, refused.HttpCode);
@@ -117,9 +126,7 @@ namespace GameNetClient.Tests
             string hourAgo = DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss");
             INDGameClient offset = Client("token-1", MacKey, "user", "pass", "tenant-1", hourAgo);
             Assert.Equal(200, Wait<CreateUserResponse>(done => offset.SendRequest(request, done)).HttpCode);
-            long nonce = long.Parse(Regex.Match(server.LastHeaders["Authorization"], "nonce=\"(\\d+):").Groups[1].Value);
-            double ahead = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - nonce;
-            Assert.InRange(ahead, 3600000 - 60000, 3600000 + 60000);
+            Assert.InRange(plainNonce - Nonce(), 3600000 - 60000, 3600000 + 60000);
         }
 
         [Fact]
