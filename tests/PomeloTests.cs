@@ -232,7 +232,16 @@ namespace GameNetClient.Tests
             Assert.Equal("again", reply.content);
 
             client.DisConnect();
+            Assert.False(client.IsConnected);
+            client.DisConnect();
             Assert.Equal(1, disconnects);
+
+            Assert.True(Frames.Connect(client));
+            reply = null;
+            new ChatHandlerService(client).SendRequestSend(new SendRequest { content = "back" }, response => reply = response);
+            Assert.True(Frames.Until(() => reply != null));
+            Assert.Equal("back", reply.content);
+            client.DisConnect();
         }
     }
 }

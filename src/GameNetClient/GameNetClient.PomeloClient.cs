@@ -384,9 +384,9 @@ namespace GameNetClient
         }
 
         /// <summary>
-        /// Does nothing unless connected. The pending requests of this socket are dropped without
-        /// their callbacks being called. All queued pushes are cleared, including those of other
-        /// clients.
+        /// Does nothing unless connected. Clears IsConnected, so connect works again. The pending
+        /// requests of this socket are dropped without their callbacks being called. All queued
+        /// pushes are cleared, including those of other clients.
         /// </summary>
         public void DisConnect()
         {
@@ -395,6 +395,7 @@ namespace GameNetClient
                 Debug.LogWarning("The server has not been connected.");
                 return;
             }
+            isConnected = false;
 
             Transporter.OnSocketClosedEvent -= SocketClosedHandler;
             pClientSocket.OnDisconnect -= OnDisconnectHandler;
