@@ -20,6 +20,13 @@ namespace GameNetClient.Tests
         public int page;
     }
 
+    [Post("/tags")]
+    public class TagList : HttpMsgRequest
+    {
+        [Body("tags")]
+        public List<string> tagList = new List<string> { "a" };
+    }
+
     public class JsonHelperTests
     {
         /// <summary>
@@ -58,7 +65,8 @@ namespace GameNetClient.Tests
             Assert.Equal(200, hero.auint);
             Assert.Equal(0.5f, hero.bbool);
 
-            SendResponse response = RoundTrip<SendResponse>(new SendResponse { playerId = 4, scope = 2, toName = "to", content = "c", from = "f" });
+            SendResponse response = RoundTrip<SendResponse>(new SendResponse { playerId = 3000000000, scope = 2, toName = "to", content = "c", from = "f" });
+            Assert.Equal(3000000000u, response.playerId);
             Assert.Equal(2u, response.scope);
             Assert.Equal("f", response.from);
         }
@@ -93,12 +101,12 @@ namespace GameNetClient.Tests
         [Fact]
         public void AutoSerialize_ChatRequest_MethodRouteQueryBodyAndPath()
         {
-            SendRequest request = new SendRequest { from = "me", toName = "you", content = "v1", teanId = "team", scope = 3 };
+            SendRequest request = new SendRequest { from = "me & you", toName = "you", content = "v1", teanId = "team", scope = 3 };
             JsonData body = new JsonData();
             request.AutoSerialize(body);
 
             Assert.Equal(HTTPMethods.Post, request.method);
-            Assert.Equal("/v1/api/user/user/actions/get_user?from=me", request.route);
+            Assert.Equal("/v1/api/user/user/actions/get_user?from=me%20%26%20you", request.route);
             JsonData sent = JsonMapper.ToObject(body.ToJson());
             Assert.Equal("you", sent["abc"].AsString);
             Assert.Equal("team", sent["teanId"].AsString);
@@ -129,6 +137,10 @@ namespace GameNetClient.Tests
             Assert.Equal("k1", sent["dddd"]["kfc"].AsString);
             Assert.Equal("d1", sent["dddd"]["mmm"].AsString);
             Assert.Equal("[{\"kfc\":\"k2\"}]", sent["ccc"].ToJson());
+
+            JsonData tagsBody = new JsonData();
+            new TagList().AutoSerialize(tagsBody);
+            Assert.Equal("{\"tags\":[\"a\"]}", tagsBody.ToJson());
         }
 
         [Fact]

@@ -401,15 +401,15 @@ namespace GameNetClient
 				{
 					json.Add(strKey, new JsonData());
 				}
-				// Unsigned and float values go through their string form into long, int and
-				// double. For example, a uint of 3000000000 overflows int.Parse and throws.
+				// Unsigned and float values go through their string form into long and double.
+				// For example, a ulong above long.MaxValue overflows long.Parse and throws.
 				if (value is ulong)
 				{
 					json[strKey] = long.Parse(value.ToString());
 				}
 				else if (value is uint)
 				{
-					json[strKey] = int.Parse(value.ToString());
+					json[strKey] = long.Parse(value.ToString());
 				}
 				else if (value is float)
 				{
@@ -489,7 +489,7 @@ namespace GameNetClient
 				}
 				else if (tmp is uint)
 				{
-					json[strKey].Add(int.Parse(tmp.ToString()));
+					json[strKey].Add(long.Parse(tmp.ToString()));
 				}
 				else if (tmp is float)
 				{
@@ -634,9 +634,8 @@ namespace GameNetClient
 							}
 							else
 							{
-								// For a generic IEnumerable, the JSON key is f.Name, not
-								// b.realKey. A generic that is not enumerable, such as Nullable,
-								// is not written at all.
+								// A generic IEnumerable is written under b.realKey too. A generic
+								// that is not enumerable, such as Nullable, is not written at all.
 								var generType = o.GetType();
                                 
 								if (generType.IsGenericType)
@@ -645,7 +644,7 @@ namespace GameNetClient
                                     if (Array.IndexOf(generType.GetInterfaces(), typeof(System.Collections.IEnumerable))>-1)
                                     {
                                         var baseChildrenMsgJD = new JsonData();
-										json.Add(f.Name,baseChildrenMsgJD);
+										json.Add(b.realKey,baseChildrenMsgJD);
 										var colletion = o as System.Collections.IEnumerable;
                                         // Elements derived from MsgBase are written as nested
                                         // objects. Other elements are added as raw values.
@@ -768,16 +767,16 @@ namespace GameNetClient
 			int getClcDicCount = getClcDic.Count;
 			int pathClcDicCount = pathClcDic.Count;
 			int allCount = 0;
-			// Query values are appended as they are, without URL escaping. For example, route "/a"
-			// with page=1 and size=2 becomes "/a?page=1&size=2".
+			// Query values are URL-escaped. For example, route "/a" with page=1 and name="a b"
+			// becomes "/a?page=1&name=a%20b".
 			foreach (string key in getClcDic.Keys)
 			{
 				string tag = allCount == 0 ? "?" : "&";
 				allCount++;
-				request.route += tag + key + "=" + getClcDic[key];
+				request.route += tag + key + "=" + Uri.EscapeDataString(getClcDic[key]);
 			}
-			// Placeholders are replaced after the query string is appended, so a "{arg}" inside a
-			// query value is replaced as well.
+			// Placeholders are replaced after the query string is appended. A "{arg}" inside a
+			// query value is escaped by then, so it stays as it is.
 			foreach (string key in pathClcDic.Keys)
 			{
 				request.route = request.route.Replace("{" + key + "}", pathClcDic[key]);
