@@ -69,6 +69,12 @@ namespace GameNetClient.Tests
             Assert.Equal(3000000000u, response.playerId);
             Assert.Equal(2u, response.scope);
             Assert.Equal("f", response.from);
+
+            SendRequest send = new SendRequest { from = "f" };
+            send.list.Add(new chat.chatHandler.TaskInst { taskId = "c-1", finish = 1 });
+            SendRequest sendCopy = RoundTrip<SendRequest>(send);
+            Assert.Equal("c-1", Assert.Single(sendCopy.list).taskId);
+            Assert.Equal("f", sendCopy.from);
         }
 
         [Fact]

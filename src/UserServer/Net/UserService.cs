@@ -73,7 +73,7 @@ namespace UserServer.Net
 
 		public override void DeSerialize(JsonData json)
 		{
-		    ccc  = JsonHelper.ReadArrayClass<inline>(json, "");
+		    ccc  = JsonHelper.ReadArrayClass<inline>(json, "ccc");
             access_token = JsonHelper.ReadBaseType<string>(json, "access_token");
             mac_key = JsonHelper.ReadBaseType<string>(json, "mac_key");
             acc_type = JsonHelper.ReadBaseType<string>(json, "acc_type");
@@ -153,7 +153,7 @@ namespace UserServer.Net
 
 		public override void Serialize(JsonData json)
 		{
-		    JsonHelper.WriteArrayBaseType(json, "ccc", ccc);
+		    JsonHelper.WriteArrayClass(json, "ccc", ccc);
             JsonHelper.WriteBaseType(json, "access_token", access_token);
             JsonHelper.WriteBaseType(json, "mac_key", mac_key);
             JsonHelper.WriteBaseType(json, "acc_type", acc_type);
@@ -220,7 +220,7 @@ namespace UserServer.Net
 		{
 		    JsonHelper.WriteBaseType(json, "nick_name", nick_name);
 		    JsonHelper.WriteBaseType(json, "real_name", real_name);
-		    JsonHelper.WriteBaseType(json, "userId", user_id);
+		    JsonHelper.WriteBaseType(json, "user_id", user_id);
 		}
 	}	
 }

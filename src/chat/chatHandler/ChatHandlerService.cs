@@ -64,6 +64,7 @@ namespace chat.chatHandler
 
         public override void Serialize(JsonData json)
         {
+            JsonHelper.WriteArrayClass(json, "list", list);
             JsonHelper.WriteBaseType(json, "from", from);
             JsonHelper.WriteBaseType(json, "toName", toName);
             JsonHelper.WriteBaseType(json, "content", content);
