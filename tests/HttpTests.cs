@@ -9,6 +9,20 @@ using Xunit;
 
 namespace GameNetClient.Tests
 {
+    /// <summary>
+    /// An attribute-driven request whose method is not set by its attribute.
+    /// </summary>
+    [HttpAttribute]
+    public class PatchUser : HttpMsgRequest
+    {
+        public string acc_type = "patched";
+
+        public PatchUser()
+        {
+            method = HTTPMethods.Patch;
+        }
+    }
+
     public class HttpTests : IDisposable
     {
         private const string MacKey = "secret-key";
@@ -58,17 +72,17 @@ namespace GameNetClient.Tests
         }
 
         [Fact]
-        public void HandSerialized_GetUsesTheQuery_PutAndDeleteTheBody()
+        public void HandSerialized_GetUsesTheQuery_PutDeleteAndPatchTheBody()
         {
             INDGameClient client = Client();
-            foreach (HTTPMethods method in new[] { HTTPMethods.Get, HTTPMethods.Put, HTTPMethods.Delete })
+            foreach (HTTPMethods method in new[] { HTTPMethods.Get, HTTPMethods.Put, HTTPMethods.Delete, HTTPMethods.Patch })
             {
-                CreateUserRequest request = new CreateUserRequest { acc_type = "guest-" + method, acc_id = "42" };
+                CreateUserRequest request = new CreateUserRequest { acc_type = "guest & " + method, acc_id = "42" };
                 request.method = method;
                 GetUserResponse reply = Wait<GetUserResponse>(done => client.SendRequest(request, done));
 
                 Assert.Equal(200, reply.HttpCode);
-                Assert.Equal("guest-" + method, reply.acc_type);
+                Assert.Equal("guest & " + method, reply.acc_type);
                 Assert.Equal(method.ToString().ToUpperInvariant(), server.LastMethod);
             }
             Assert.Equal("/v0.1/api/user/user/actions/create_user", server.LastUrl);
@@ -97,6 +111,10 @@ namespace GameNetClient.Tests
             Assert.Equal("/?/v2/api/user/user/actions/get_user?from=me", server.LastUrl);
             Assert.Equal("me", chat.from);
             Assert.Equal(4u, chat.scope);
+
+            GetUserResponse patched = Wait<GetUserResponse>(done => client.SendRequest(new PatchUser(), done));
+            Assert.Equal("PATCH", server.LastMethod);
+            Assert.Equal("patched", patched.acc_type);
         }
 
         /// <summary>

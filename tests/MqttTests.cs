@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using api.hero;
 using Servers;
 using Xunit;
@@ -77,10 +79,24 @@ namespace GameNetClient.Tests
             Assert.Equal(200, first[0].code);
             Assert.Equal("h1", second[0].arrHeroInfo);
 
+            // h2 is queued for the main loop before the handlers go; h3 comes after.
+            hero.SendNotify(new Notify("game/hero", new OnHeroPush { arrHeroInfo = "h2" }));
+            Assert.True(SpinWait.SpinUntil(() => PomeloTimerManager.Instance.AllPushsInvokes.Count > 0, 5000));
             hero.UnSubscribeOnHero(firstHandler, "game/hero");
             hero.UnSubscribeOnHero(secondHandler, "game/hero");
-            hero.SendNotify(new Notify("game/hero", new OnHeroPush { arrHeroInfo = "h2" }));
-            Frames.For(300);
+            hero.SendNotify(new Notify("game/hero", new OnHeroPush { arrHeroInfo = "h3" }));
+            StringWriter output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Frames.For(300);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.DoesNotContain("KeyNotFoundException", output.ToString());
             Assert.Single(first);
             Assert.Single(second);
         }

@@ -95,13 +95,20 @@ namespace GameNetClient
                 if (pushHandlers.ContainsKey(e.Topic))
                 {
                     string json = System.Text.Encoding.UTF8.GetString(e.Message);
-                    PomeloTimerManager.Instance.AllPushsInvokes.Enqueue(() =>
+                    lock (PomeloTimerManager.Instance.AllPushsInvokes)
                     {
-                        GameTool.Log("MQTT:SUBSCRIBE:Topic====" + e.Topic + "content ==="+json);
-                        // The handler is looked up again when the queued action runs, so an
-                        // unsubscribe that happens in between takes effect.
-                        pushHandlers[e.Topic]?.Invoke(json);
-                    });
+                        PomeloTimerManager.Instance.AllPushsInvokes.Enqueue(() =>
+                        {
+                            GameTool.Log("MQTT:SUBSCRIBE:Topic====" + e.Topic + "content ==="+json);
+                            // The handler is looked up again when the queued action runs, so an
+                            // unsubscribe that happens in between takes effect.
+                            Action<string> pushHandler;
+                            if (pushHandlers.TryGetValue(e.Topic, out pushHandler))
+                            {
+                                pushHandler?.Invoke(json);
+                            }
+                        });
+                    }
                 }
             };
             //此事件回调线程是处于异步状态的在unity中不可直接调用unity的instance属性相关的任何字段，所以加入了队列，在unity主线程中进行消费
@@ -392,6 +399,7 @@ namespace GameNetClient
                     cusRequest = new NDHttpRequest(new Uri(url));
                     cusRequest.SetHeader("Content-Type", "application/json;charset=UTF-8");
                     cusRequest.MethodType = HTTPMethods.Patch;
+                    cusRequest.RawData = System.Text.Encoding.UTF8.GetBytes(jd.ToJson());
                     method = "PATCH";
                 }
                 if (httpRequest.method == HTTPMethods.Head){
@@ -513,15 +521,15 @@ namespace GameNetClient
                     method = "PUT";
                 }
                 if (httpRequest.method == HTTPMethods.Get){
-                    // GET sends the serialized fields as a query string, with values inserted
-                    // unescaped. For example, {a:1,b:2} appends ?a=1&b=2. This happens before
-                    // signing, so the query is part of the MAC.
+                    // GET sends the serialized fields as a query string, with values URL-escaped.
+                    // For example, {a:1,b:2} appends ?a=1&b=2. This happens before signing, so
+                    // the query is part of the MAC.
                     IDictionary objDict = jd as IDictionary;
                     int index = 0;
                     foreach (var key in objDict.Keys){
                         string startChar = index == 0 ? "?" : "&";
                         index++;
-                        url = url + startChar + key + "=" + objDict[key].ToString();
+                        url = url + startChar + key + "=" + Uri.EscapeDataString(objDict[key].ToString());
                     }
                     cusRequest = new NDHttpRequest(new Uri(url)); 
                     cusRequest.MethodType = HTTPMethods.Get; 
@@ -531,6 +539,7 @@ namespace GameNetClient
                     cusRequest = new NDHttpRequest(new Uri(url)); 
                     cusRequest.SetHeader("Content-Type","application/json;charset=UTF-8");
                     cusRequest.MethodType = HTTPMethods.Patch;  
+                    cusRequest.RawData = System.Text.Encoding.UTF8.GetBytes(jd.ToJson());
                     method = "PATCH";
                 }
                 if (httpRequest.method == HTTPMethods.Head){
