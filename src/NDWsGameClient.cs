@@ -100,8 +100,7 @@ internal class NDWsGameClient : INDGameClient
             // Assigned only on the first open, so reconnects keep the same ALLRequests table.
             if (SocketType == -1)
             {
-                NDPomeloClient.SocketTypeCount++;
-                SocketType = NDPomeloClient.SocketTypeCount;
+                SocketType = System.Threading.Interlocked.Increment(ref NDPomeloClient.SocketTypeCount);
             }
             // Cleared so a later error cannot report a failed connect after success was announced.
             ws.OnError = null;
@@ -434,9 +433,9 @@ internal class NDWsGameClient : INDGameClient
             response.code = code;
             lock (timerMgr.ALLRequests)
             {
-                var socketRequestsCache = timerMgr.ALLRequests[SocketType];
-                // A reply whose id is no longer in the table is dropped.
-                if (socketRequestsCache.ContainsKey(request_Id))
+                Dictionary<ulong, Request> socketRequestsCache;
+                // A reply whose id or table is no longer there is dropped.
+                if (timerMgr.ALLRequests.TryGetValue(SocketType, out socketRequestsCache) && socketRequestsCache.ContainsKey(request_Id))
                 {
                     response.requesttimestamp = socketRequestsCache[request_Id].requesttimestamp;
                     socketRequestsCache[request_Id].response = response;

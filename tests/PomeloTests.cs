@@ -94,9 +94,10 @@ namespace GameNetClient.Tests
         }
 
         [Fact]
-        public void Connect_NothingListening_CallbackFalseAndUnConnect()
+        public void Connect_NothingListening_CallbackFalseAndUnConnect_ThenARetryWorks()
         {
-            INDGameClient client = NDClientFactory.CreateNDClient(ClientType.Pomelo, "127.0.0.1", Frames.FreePort());
+            int laterPort = Frames.FreePort();
+            INDGameClient client = NDClientFactory.CreateNDClient(ClientType.Pomelo, "127.0.0.1", laterPort);
             List<ErrorCode> errors = new List<ErrorCode>();
             client.OnErrorConnect += errors.Add;
 
@@ -104,6 +105,17 @@ namespace GameNetClient.Tests
             Assert.True(Frames.Until(() => errors.Count > 0));
             Assert.Equal(ErrorCode.UnConnect, errors[0]);
             Assert.False(client.IsConnected);
+            Assert.False(Frames.Connect(client));
+
+            using (PomeloServer later = new PomeloServer(laterPort, 2))
+            {
+                Assert.True(Frames.Connect(client));
+                errors.Clear();
+                later.CloseClients();
+                Assert.True(Frames.Until(() => errors.Count > 0));
+                Frames.For(300);
+                Assert.Equal(new[] { ErrorCode.Close }, errors);
+            }
         }
 
         [Fact]

@@ -97,8 +97,7 @@ namespace GameNetClient
                 // pending-request bucket stays the same.
                 if (SocketType == -1)
                 {
-                    NDPomeloClient.SocketTypeCount++;
-                    SocketType = SocketTypeCount;
+                    SocketType = System.Threading.Interlocked.Increment(ref NDPomeloClient.SocketTypeCount);
                 }
 
 
@@ -130,8 +129,9 @@ namespace GameNetClient
                 return;
             }
             hasConnectResult = false;
-            // This handler is removed again in DisConnect. Calling connect twice without a
-            // DisConnect adds it twice.
+            // This handler is removed again in DisConnect. It is taken off first, so a connect
+            // retried after a failure holds it once.
+            Transporter.OnSocketClosedEvent -= SocketClosedHandler;
             Transporter.OnSocketClosedEvent += SocketClosedHandler;
             resultHandler = callback;
             pClientSocket.connect((msg) =>
@@ -251,10 +251,10 @@ namespace GameNetClient
                 response.code = code;
                 lock (timerMgr.ALLRequests)
                 {
-                    // Throws KeyNotFoundException if the bucket was removed by a disconnect while
-                    // the reply was in flight.
-                    Dictionary<ulong, Request> requests = timerMgr.ALLRequests[SocketType];
-                    if (requests.ContainsKey(request_id))
+                    // A reply whose bucket was removed by a disconnect while it was in flight is
+                    // dropped.
+                    Dictionary<ulong, Request> requests;
+                    if (timerMgr.ALLRequests.TryGetValue(SocketType, out requests) && requests.ContainsKey(request_id))
                     {
                         response.requesttimestamp = requests[request_id].requesttimestamp;
                         requests[request_id].response = response;
@@ -325,10 +325,13 @@ namespace GameNetClient
 
                 // The server's code is not read. Every push is reported with code 200 and
                 // request_id 0, and is queued so that onPush runs on the main loop.
-                timerMgr.AllPushsInvokes.Enqueue(() =>
+                lock (timerMgr.AllPushsInvokes)
                 {
-                    onPush(resp);
-                });
+                    timerMgr.AllPushsInvokes.Enqueue(() =>
+                    {
+                        onPush(resp);
+                    });
+                }
 
 
             };
@@ -416,7 +419,10 @@ namespace GameNetClient
                 timerMgr.SameStore();
             }
 
-            timerMgr.AllPushsInvokes.Clear();
+            lock (timerMgr.AllPushsInvokes)
+            {
+                timerMgr.AllPushsInvokes.Clear();
+            }
         }
 
         private void SocketClosedHandler(string message)
@@ -443,9 +449,15 @@ namespace GameNetClient
             }
 
             isConnected = false;
-            timerMgr.ALLRequests.Clear();
-            timerMgr.AllPushsInvokes.Clear();
-            timerMgr.SameStore();
+            lock (timerMgr.ALLRequests)
+            {
+                timerMgr.ALLRequests.Clear();
+                timerMgr.SameStore();
+            }
+            lock (timerMgr.AllPushsInvokes)
+            {
+                timerMgr.AllPushsInvokes.Clear();
+            }
         }
 
 
