@@ -21,7 +21,7 @@ namespace GameNetClient
 
         public bool needPunctual = false;
 
-        private float lastFrameTime;
+        private long lastFrameTime;
 
         internal LitJson.JsonData config;
 
@@ -76,6 +76,7 @@ namespace GameNetClient
             if (!string.IsNullOrEmpty(www.error))
             {
                 Debug.LogError(www.error);
+                www.Dispose();
                 yield break;
             }
             try
@@ -86,6 +87,7 @@ namespace GameNetClient
             catch (Exception e)
             {
                 Debug.LogError(e.Message);
+                www.Dispose();
             }
 
         }
@@ -159,6 +161,7 @@ namespace GameNetClient
                             {
                                 ls.requests.Remove(cp);
                                 deleteRequests.Add(cp.id);
+                                j--;
                                 continue;
                             }
 
@@ -184,6 +187,7 @@ namespace GameNetClient
                                 request.response = response;
                                 ls.requests.Remove(cp);
                                 deleteRequests.Add(cp.id);
+                                j--;
                             }
                         }
                     }
@@ -218,8 +222,7 @@ namespace GameNetClient
 
         public void Update()
         {
-            // 50000*1000 ticks is 5 s. This compares with the time at Start, because lastFrameTime
-            // is never updated.
+            // 50000*1000 ticks is 5 s since the last frame.
             if (DateTime.Now.Ticks-lastFrameTime>50000*1000f)
             {
                 needPunctual = true;
@@ -228,6 +231,7 @@ namespace GameNetClient
             {
                 needPunctual = false;
             }
+            lastFrameTime = DateTime.Now.Ticks;
 
             // Responses are run first, then pushes, then connect results, all on the main thread.
             // Each callback's exception is caught and logged, so one failing callback does not
