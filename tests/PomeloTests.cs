@@ -94,7 +94,7 @@ namespace GameNetClient.Tests
         }
 
         [Fact]
-        public void Connect_NothingListening_CallbackFalseAndUnConnect_ThenARetryWorks()
+        public void Connect_NothingListening_CallbackFalseAndUnConnect_RetryConnectsAndCloseReportsOnce()
         {
             int laterPort = Frames.FreePort();
             INDGameClient client = NDClientFactory.CreateNDClient(ClientType.Pomelo, "127.0.0.1", laterPort);
