@@ -102,8 +102,8 @@ internal class NDWsGameClient : INDGameClient
             {
                 SocketType = System.Threading.Interlocked.Increment(ref NDPomeloClient.SocketTypeCount);
             }
-            // Cleared so a later error cannot report a failed connect after success was announced.
-            ws.OnError = null;
+            // A later error, such as a dropped connection, is raised as a close, not as a failed connect.
+            ws.OnError = (NDWebSocket socket, Exception ex) => socket.OnClosed?.Invoke(socket, 0, ex.Message);
             //发送绑定信息,向后台传值
             var request = new BindClientIdRequest() { clientId = userId };
             // The flag is set before the bind, so it is already true when OnConnect and callback

@@ -103,7 +103,7 @@ namespace GameNetClient.Tests
         }
 
         [Fact]
-        public void ServerClose_ReportsCloseAndConnectWorksAgain_DisConnectRaisesOnDisconnect()
+        public void ServerCloseOrDrop_ReportsCloseAndConnectWorksAgain_DisConnectRaisesOnDisconnect()
         {
             INDGameClient client = Client();
             List<ErrorCode> errors = new List<ErrorCode>();
@@ -115,6 +115,12 @@ namespace GameNetClient.Tests
             server.CloseClients();
             Assert.True(Frames.Until(() => errors.Count > 0));
             Assert.Equal(new[] { ErrorCode.Close }, errors);
+            Assert.False(client.IsConnected);
+
+            Assert.True(Frames.Connect(client));
+            server.AbortClients();
+            Assert.True(Frames.Until(() => errors.Count > 1));
+            Assert.Equal(new[] { ErrorCode.Close, ErrorCode.Close }, errors);
             Assert.False(client.IsConnected);
 
             Assert.True(Frames.Connect(client));

@@ -23,7 +23,7 @@ namespace Servers
         public readonly ConcurrentQueue<string> Frames = new ConcurrentQueue<string>();
 
         private readonly HttpListener listener = new HttpListener();
-        private readonly List<WebSocket> sockets = new List<WebSocket>();
+        private readonly Dictionary<WebSocket, HttpListenerResponse> sockets = new Dictionary<WebSocket, HttpListenerResponse>();
 
         public WsServer(int port)
         {
@@ -40,7 +40,7 @@ namespace Servers
             List<Task> closing = new List<Task>();
             lock (sockets)
             {
-                foreach (WebSocket socket in sockets)
+                foreach (WebSocket socket in sockets.Keys)
                 {
                     closing.Add(socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "server closed", CancellationToken.None));
                 }
@@ -52,6 +52,21 @@ namespace Servers
             catch (AggregateException)
             {
                 // A client that was closing its side at the same moment.
+            }
+        }
+
+        /// <summary>
+        /// Drops every client's connection with no close frame; the server goes on listening.
+        /// </summary>
+        public void AbortClients()
+        {
+            lock (sockets)
+            {
+                foreach (KeyValuePair<WebSocket, HttpListenerResponse> pair in sockets)
+                {
+                    pair.Key.Abort();
+                    pair.Value.Abort();
+                }
             }
         }
 
@@ -83,7 +98,7 @@ namespace Servers
                 WebSocket socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
                 lock (sockets)
                 {
-                    sockets.Add(socket);
+                    sockets.Add(socket, context.Response);
                 }
                 Serve(socket);
             }
