@@ -124,17 +124,17 @@ namespace GameNetClient
             }
 
             T defaultEntity = new T();
-            string route2 = null;
+            string innerroute = null;
             if (!string.IsNullOrEmpty(route))
             {
-                route2 = route;
+                innerroute = route;
             }
             else
             {
-                route2 = defaultEntity.route;
+                innerroute = defaultEntity.route;
             }
 
-            if (string.IsNullOrEmpty(route2))
+            if (string.IsNullOrEmpty(innerroute))
             {
                 Debug.LogWarning("Subscribe failure,route is null");
                 return;
@@ -142,20 +142,20 @@ namespace GameNetClient
 
             // Unlike SendRequest, code is not copied from the push, so t.code is only what
             // DeSerialize sets.
-            Action<Response> handlerWarpper = (inlineResponse) =>
+            Action<Response> handlerWrapper = (inlineResponse) =>
              {
                  T t = new T();
                  t.DeSerialize(JsonMapper.ToObject(inlineResponse.jsonData));
                  handler?.Invoke(t);
              };
             Dictionary<object, Action<Response>> dic = null;
-            if (handlerCache.ContainsKey(route2))
+            if (handlerCache.ContainsKey(innerroute))
             {
-                dic = handlerCache[route2];
+                dic = handlerCache[innerroute];
                 // A duplicate handler returns here without calling ListenPush again.
                 if (!dic.ContainsKey(handler))
                 {
-                    dic.Add(handler, handlerWarpper);
+                    dic.Add(handler, handlerWrapper);
                 }
                 else return;
 
@@ -163,10 +163,10 @@ namespace GameNetClient
             else
             {
                 dic = new Dictionary<object, Action<Response>>();
-                handlerCache.Add(route2, dic);
-                dic.Add(handler, handlerWarpper);
+                handlerCache.Add(innerroute, dic);
+                dic.Add(handler, handlerWrapper);
             }
-            pomeloClient.ListenPush(route2, handlerWarpper);
+            pomeloClient.ListenPush(innerroute, handlerWrapper);
         }
 
         /// <summary>
@@ -181,33 +181,33 @@ namespace GameNetClient
                 return;
             }
 
-            string route2 = null;
+            string innerroute = null;
             if (!string.IsNullOrEmpty(route))
             {
-                route2 = route;
+                innerroute = route;
             }
             else
             {
                 T defaultEntity = new T();
-                route2 = defaultEntity.route;
+                innerroute = defaultEntity.route;
             }
 
-            if (string.IsNullOrEmpty(route2))
+            if (string.IsNullOrEmpty(innerroute))
             {
                 Debug.LogWarning("UnSubscribe failure,route is null");
                 return;
             }
 
             Dictionary<object, Action<Response>> dic = null;
-            if (handlerCache.ContainsKey(route2))
+            if (handlerCache.ContainsKey(innerroute))
             {
-                dic = handlerCache[route2];
+                dic = handlerCache[innerroute];
                 if (dic.ContainsKey(handler))
                 {
                     // The stored wrapper is passed, not the caller's handler, because the wrapper
                     // is what ListenPush received. The route entry stays in handlerCache even when
                     // empty.
-                    pomeloClient.UnListenPush(route2, dic[handler]);
+                    pomeloClient.UnListenPush(innerroute, dic[handler]);
                     dic.Remove(handler);
                 }
             }

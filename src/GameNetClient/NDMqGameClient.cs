@@ -253,23 +253,23 @@ namespace GameNetClient
                 throw new Exception("mqtt connection status is unConnect");
             }
             T defaultEntity = new T();
-            string route2 = null;
+            string innerroute = null;
             if (!string.IsNullOrEmpty(route))
             {
-                route2 = route;
+                innerroute = route;
             }
             else
             {
-                route2 = defaultEntity.route;
+                innerroute = defaultEntity.route;
             }
 
-            if (string.IsNullOrEmpty(route2))
+            if (string.IsNullOrEmpty(innerroute))
             {
                 Debug.LogWarning("Subscribe failure,topic is null");
                 return;
             }
 
-            Action<string> handlerWarpper = (resp) =>
+            Action<string> handlerWrapper = (resp) =>
             {
                 JsonData serverMangerResponseJd = JsonMapper.ToObject(resp);
                 T t = new T();
@@ -280,12 +280,12 @@ namespace GameNetClient
                 handler?.Invoke(t);
             };
             Dictionary<object, Action<string>> dic = null;
-            if (handlerCache.ContainsKey(route2))
+            if (handlerCache.ContainsKey(innerroute))
             {
-                dic = handlerCache[route2];
+                dic = handlerCache[innerroute];
                 if (!dic.ContainsKey(handler))
                 {
-                    dic.Add(handler, handlerWarpper);
+                    dic.Add(handler, handlerWrapper);
                 }
                 else
                 {
@@ -295,24 +295,24 @@ namespace GameNetClient
             else
             {
                 dic = new Dictionary<object, Action<string>>();
-                handlerCache.Add(route2, dic);
-                dic.Add(handler, handlerWarpper);
+                handlerCache.Add(innerroute, dic);
+                dic.Add(handler, handlerWrapper);
             }
             // The broker subscription happens only for the first handler on a topic. Later
             // handlers are chained onto the same delegate. A failed Subscribe marks the client
             // disconnected, yet the handler is still stored.
-            if (!pushHandlers.ContainsKey(route2))
+            if (!pushHandlers.ContainsKey(innerroute))
             {
                 try{
-                    conn.Subscribe(route2, MqttQos.AtLeastOnce);
+                    conn.Subscribe(innerroute, MqttQos.AtLeastOnce);
                 }catch (System.Exception ex){
                     IsConnected = false;
                 }
-                pushHandlers.Add(route2, handlerWarpper);
+                pushHandlers.Add(innerroute, handlerWrapper);
             }
             else
             {
-                pushHandlers[route2] += handlerWarpper;
+                pushHandlers[innerroute] += handlerWrapper;
             }
         }
 
@@ -622,35 +622,35 @@ namespace GameNetClient
                 Debug.LogWarning("UnSubscribe failure,The callback is null");
                 return;
             }
-            string route2;
+            string innerroute;
             if (!string.IsNullOrEmpty(route))
             {
-                route2 = route;
+                innerroute = route;
             }
             else
             {
                 T defaultEntity = new T();
-                route2 = defaultEntity.route;
+                innerroute = defaultEntity.route;
             }
-            if (string.IsNullOrEmpty(route2))
+            if (string.IsNullOrEmpty(innerroute))
             {
                 Debug.LogWarning("UnSubscribe failure,topic is null");
                 return;
             }
 
            Dictionary<object, Action<string>> dic = null;
-            if (handlerCache.ContainsKey(route2))
+            if (handlerCache.ContainsKey(innerroute))
             {
-                dic = handlerCache[route2];
+                dic = handlerCache[innerroute];
                 if (dic.ContainsKey(handler))
                 {
-                    pushHandlers[route2] -= dic[handler];
-                    if (pushHandlers[route2] == null)
+                    pushHandlers[innerroute] -= dic[handler];
+                    if (pushHandlers[innerroute] == null)
                     {
-                        pushHandlers.Remove(route2);
+                        pushHandlers.Remove(innerroute);
                         try
                         {
-                            conn.Unsubscribe(route2);
+                            conn.Unsubscribe(innerroute);
                         }
                         catch (System.Exception ex)
                         {
