@@ -76,19 +76,17 @@ internal class NDWsGameClient : INDGameClient
         ws = new WebScoketModule.NDWebSocket(new Uri(uri));
         ws.OnMessage = receiveMessage;
 
-        OnNDWebSocketErrorDelegate err = null;
         // An error before open reports failure to OnConnect, callback and OnErrorConnect.
-        err = (NDWebSocket websocket, Exception ex) =>
+        OnNDWebSocketErrorDelegate err = (NDWebSocket websocket, Exception ex) =>
         {
             OnConnect?.Invoke(false);
             Debug.LogError("WEBSOCKET连接失败");
             callback?.Invoke(false);
             OnErrorConnect?.Invoke(ErrorCode.UnConnect);
         };
-        OnNDWebSocketClosedDelegate closeDe = null;
         // Any close not started by DisConnect surfaces as ErrorCode.Close. DisConnect clears this
         // handler first, so it raises only OnDisconnect.
-        closeDe = (NDWebSocket websocket, ushort code, string reason) =>
+        OnNDWebSocketClosedDelegate closeDe = (NDWebSocket websocket, ushort code, string reason) =>
         {
             IsConnected = false;
             OnErrorConnect?.Invoke(ErrorCode.Close);
@@ -401,10 +399,6 @@ internal class NDWsGameClient : INDGameClient
         wsRequest(WSMSG_TYPE.MSG_REQUEST, request.route, sendMsg.ToJson(), (Content) =>
         {
 
-            long innerTimestamp;
-           
-                innerTimestamp = request.requesttimestamp;
-           
             ulong request_Id = 0;
             if (Content.ContainsKey("request_id"))
             {

@@ -176,7 +176,7 @@ namespace GameNetClient
             {
                 try
                 {
-                    IPHostEntry hostInfo = Dns.GetHostEntry(ConnectServerIp);
+                    Dns.GetHostEntry(ConnectServerIp);
                 }
                 catch (Exception e)
                 {
@@ -717,9 +717,7 @@ namespace GameNetClient
             var hmac = new System.Security.Cryptography.HMACSHA256(encoder.GetBytes(key));
 
             byte[] digest = hmac.ComputeHash(encoder.GetBytes(content));
-            string okaySting = System.Convert.ToBase64String(digest);
-
-            return okaySting;
+            return System.Convert.ToBase64String(digest);
         }
 
         static string Hmac(string key, string nonce, string httpMethod, string url, string host)
