@@ -640,26 +640,26 @@ namespace GameNetClient
                                 
 								if (generType.IsGenericType)
 								{
-									var childrenMsg = generType.GetGenericArguments();
+									var genericArguments = generType.GetGenericArguments();
                                     if (Array.IndexOf(generType.GetInterfaces(), typeof(System.Collections.IEnumerable))>-1)
                                     {
                                         var baseChildrenMsgJD = new JsonData();
 										json.Add(b.realKey,baseChildrenMsgJD);
-										var colletion = o as System.Collections.IEnumerable;
+										var collection = o as System.Collections.IEnumerable;
                                         // Elements derived from MsgBase are written as nested
                                         // objects. Other elements are added as raw values.
-                                        if (childrenMsg[0].IsSubclassOf(typeof(MsgBase)))
+                                        if (genericArguments[0].IsSubclassOf(typeof(MsgBase)))
                                         {
-                                            foreach (MsgBase item in colletion)
+                                            foreach (MsgBase item in collection)
                                             {
-                                                JsonData baseChildrenMsgJD2 = new JsonData();
-                                                inlineAutoSerialize(baseChildrenMsgJD2, item);
-                                                baseChildrenMsgJD.Add(baseChildrenMsgJD2);
+                                                JsonData itemJD = new JsonData();
+                                                inlineAutoSerialize(itemJD, item);
+                                                baseChildrenMsgJD.Add(itemJD);
                                             }
                                         }
 										else
 										{
-											foreach (var item in colletion)
+											foreach (var item in collection)
 											{
                                                 
                                                 baseChildrenMsgJD.Add(item);
@@ -719,24 +719,24 @@ namespace GameNetClient
 
                                     if (generType.IsGenericType)
                                     {
-                                        var childrenMsg = generType.GetGenericArguments();
+                                        var genericArguments = generType.GetGenericArguments();
                                         if (Array.IndexOf(generType.GetInterfaces(), typeof(System.Collections.IEnumerable)) > -1)
                                         {
                                             var baseChildrenMsgJD = new JsonData();
                                             json.Add(f.Name, baseChildrenMsgJD);
-                                            var colletion = o as System.Collections.IEnumerable;
-                                            if (childrenMsg[0].IsSubclassOf(typeof(MsgBase)))
+                                            var collection = o as System.Collections.IEnumerable;
+                                            if (genericArguments[0].IsSubclassOf(typeof(MsgBase)))
                                             {
-                                                foreach (MsgBase item in colletion)
+                                                foreach (MsgBase item in collection)
                                                 {
-                                                    JsonData baseChildrenMsgJD2 = new JsonData();
-                                                    inlineAutoSerialize(baseChildrenMsgJD2, item);
-                                                    baseChildrenMsgJD.Add(baseChildrenMsgJD2);
+                                                    JsonData itemJD = new JsonData();
+                                                    inlineAutoSerialize(itemJD, item);
+                                                    baseChildrenMsgJD.Add(itemJD);
                                                 }
                                             }
                                             else
                                             {
-                                                foreach (var item in colletion)
+                                                foreach (var item in collection)
                                                 {
 
                                                     baseChildrenMsgJD.Add(item);
@@ -858,22 +858,22 @@ namespace GameNetClient
 					var generType = field.FieldType;
 
 					if (generType.IsGenericType) {
-						var childrenMsg = generType.GetGenericArguments();
+						var genericArguments = generType.GetGenericArguments();
 
 						if (Array.IndexOf(generType.GetInterfaces(), typeof(System.Collections.IEnumerable)) > -1) {
 							// The list field must already be created, because items are added to
 							// the existing instance. If it is null, Add throws on the first item.
-							var colletion_con = field.GetValue(response) as System.Collections.IList;
+							var collection = field.GetValue(response) as System.Collections.IList;
 
-                            if (childrenMsg[0].IsSubclassOf(typeof(MsgBase)))
+                            if (genericArguments[0].IsSubclassOf(typeof(MsgBase)))
                             {
                                 if (json.ContainsKey(key))
                                 {
                                     foreach (JsonData item in json[key])
                                     {
-                                        MsgBase childrenMsgTemp = (MsgBase)Activator.CreateInstance(childrenMsg[0]);
+                                        MsgBase childrenMsgTemp = (MsgBase)Activator.CreateInstance(genericArguments[0]);
                                         InlineDeSerialize(item, childrenMsgTemp);
-                                        colletion_con.Add(childrenMsgTemp);
+                                        collection.Add(childrenMsgTemp);
                                     }
                                 }
                             }
@@ -886,7 +886,7 @@ namespace GameNetClient
                                        
                                         // Each element is converted from its string form. For
                                         // example, JSON 5 becomes "5" and then an int of 5.
-                                        colletion_con.Add(Convert.ChangeType(item.ToString(), childrenMsg[0]));
+                                        collection.Add(Convert.ChangeType(item.ToString(), genericArguments[0]));
 									}
 								}
 
