@@ -62,11 +62,11 @@ namespace GameNetClient
             {
                 // One tick is 100 ns, so 10000 ticks make 1 ms. For example, 30000 ms is
                 // 300,000,000 ticks.
-                return timeout.Ticks / 10000;
+                return timeout.Ticks / TimeSpan.TicksPerMillisecond;
             }
             set
             {
-                timeout = new TimeSpan(value * 10000);
+                timeout = new TimeSpan(value * TimeSpan.TicksPerMillisecond);
             }
         }
     }
