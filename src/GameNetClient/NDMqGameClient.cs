@@ -667,10 +667,10 @@ namespace GameNetClient
     {
         #region 签名采用的参数
         /// <summary>
-        /// r and nounceCount are not used by the signing code here. The random part comes from rng.
+        /// r and nonceCount are not used by the signing code here. The random part comes from rng.
         /// </summary>
         public static System.Random r = new System.Random();
-        public static int nounceCount = 0;
+        public static int nonceCount = 0;
         private static readonly System.Security.Cryptography.RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create();
         #endregion
 
