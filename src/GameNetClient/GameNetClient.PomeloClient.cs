@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Pomelo.DotNetClient;
 using UnityEngine;
 using LitJson;
-using System.Security.Cryptography.X509Certificates;
 namespace GameNetClient
 {
     /// <summary>
